@@ -256,7 +256,7 @@ internal sealed class MainWindow : Window
         body["timeZone"] = CalendarEditing.TimeZoneFor(editing);
         body["reminders"] = new JsonArray([.. reminders.Select(minutes => (JsonNode)minutes)]);
         body["useDefaultReminders"] = false;
-        var saved = await Read(await client.PostAsJsonAsync("/api/events", body), default);
+        var saved = await Post("/api/events", body);
         var index = events.FindIndex(item => Data.Text(item, "id") == Data.Text(saved, "id"));
         if (index >= 0) events[index] = saved;
         else events.Add(saved);
@@ -273,6 +273,8 @@ internal sealed class MainWindow : Window
 
     private async Task<JsonNode> Get(string path, CancellationToken cancellation) =>
         await Read(await client.GetAsync(path, cancellation), cancellation);
+
+    private async Task<JsonNode> Post(string path, JsonNode body) => await Read(await client.PostAsJsonAsync(path, body), default);
 
     /// <summary>An answer that is not 2xx becomes a ServiceException with its status.</summary>
     private static async Task<JsonNode> Read(HttpResponseMessage response, CancellationToken cancellation)
