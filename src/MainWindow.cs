@@ -178,9 +178,9 @@ internal sealed class MainWindow : Window
             }
             foreach (var point in plotted)
             {
-                var mark = new Ellipse { Width = 6, Height = 6, Fill = Brushes.SteelBlue };
-                Canvas.SetLeft(mark, Place(point).X - 3);
-                Canvas.SetTop(mark, Place(point).Y - 3);
+                var (mark, at) = (new Ellipse { Width = 6, Height = 6, Fill = Brushes.SteelBlue }, Place(point));
+                Canvas.SetLeft(mark, at.X - 3);
+                Canvas.SetTop(mark, at.Y - 3);
                 chart.Children.Add(mark);
             }
         }
