@@ -42,7 +42,6 @@ internal sealed class MainWindow : Window
     private readonly CheckBox allDay = new() { Content = "All day" };
     private readonly TextBox startTime = new() { Width = 60 }, endTime = new() { Width = 60 };
     private readonly CheckBox weekBefore = new() { Content = "1 week before" }, dayBefore = new() { Content = "1 day before" };
-    private JsonNode[] athletes = [];
     private List<JsonNode> events = [];
     private JsonNode[]? lists;
     private JsonNode? editing;
@@ -106,14 +105,15 @@ internal sealed class MainWindow : Window
         Run("Loading the workspace…", async () =>
         {
             var workspace = await WorkspaceHistory.Fetch(Get, token);
-            athletes = [.. workspace["athletes"].Items()];
+            JsonNode[] athletes = [.. workspace["athletes"].Items()];
+            string Named(JsonNode athlete) => Data.Text(athlete, "name", Data.Text(athlete, "id"));
             events = [.. workspace["events"].Items()];
             training.ItemsSource = ((JsonObject)workspace["recordings"]!).Select(pair =>
                 $"{Data.Text(athletes.FirstOrDefault(athlete => Data.Text(athlete, "id") == pair.Key), "name", pair.Key)}: {pair.Value.Items().Count()} recordings").ToArray();
             comparisonAthletes.ItemsSource = athletes.Select(athlete =>
-                new ListBoxItem { Content = Data.Text(athlete, "name", Data.Text(athlete, "id")), Tag = Data.Text(athlete, "id") }).ToArray();
+                new ListBoxItem { Content = Named(athlete), Tag = Data.Text(athlete, "id") }).ToArray();
             fisAthlete.ItemsSource = athletes.Select(athlete =>
-                new ComboBoxItem { Content = Data.Text(athlete, "name", Data.Text(athlete, "id")), Tag = athlete }).ToArray();
+                new ComboBoxItem { Content = Named(athlete), Tag = athlete }).ToArray();
             ShowDay();
         }, token);
     }
