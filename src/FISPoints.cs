@@ -118,10 +118,9 @@ internal static class FISPointsData
     /// <summary>Athletes aged 16 or younger with a FISI code use it; others use their FIS id when present.</summary>
     public static (string System, string Code) Federation(JsonNode athlete, int season)
     {
-        var birthDate = Date(Data.Text(athlete, "birth_date"))?.Year;
         // A full birth date wins; birth_year is used only when it lies between 1900 and the year
         // after the season.
-        var year = birthDate;
+        var year = Date(Data.Text(athlete, "birth_date"))?.Year;
         if (year is null && int.TryParse(Data.Text(athlete, "birth_year"), out var parsed) &&
             parsed >= 1900 && parsed <= season + 1)
         {
