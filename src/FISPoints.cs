@@ -63,12 +63,12 @@ internal static class FISPointsData
         int? seasonEnd = null, bool recent = false)
     {
         if (!Disciplines.Contains(discipline)) throw new ArgumentException("Unknown FIS discipline.");
-        var chronological = lists.Where(list => !seasonEnd.HasValue ||
+        var newestFirst = lists.Where(list => !seasonEnd.HasValue ||
             SeasonEnd(Data.Text(list, "label")) == seasonEnd);
-        if (recent) chronological = chronological.Take(12);
+        if (recent) newestFirst = newestFirst.Take(12);
         // The input is expected newest first; Take(12) keeps the latest twelve before the order is
         // flipped to oldest first for plotting.
-        var selected = chronological.Reverse().ToArray();
+        var selected = newestFirst.Reverse().ToArray();
         // Date-based grouping applies as soon as any selected list carries a validFrom date.
         var usesDates = selected.Any(list => Date(Data.Text(list, "validFrom")) is not null);
         var points = new List<FISPoint>();
