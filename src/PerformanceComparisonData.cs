@@ -269,11 +269,11 @@ internal static class PerformanceComparisonData
                 details.Add(averages ? "No classified race results." : "No classified result in the available shared races; this athlete is not ranked.");
             }
 
-            var averagesPrimary = averages ? place : peerLoss;
+            var primary = averages ? place : peerLoss;
             raceRowsView.Add(new PerformanceComparisonRow(
                 rank,
                 row.Text("name", "Athlete"),
-                averagesPrimary is null ? "—" : Metric(averagesPrimary.Value) + (averages ? "" : "%"),
+                primary is null ? "—" : Metric(primary.Value) + (averages ? "" : "%"),
                 averages ? "Average classified race placing" : "Average share of teammates finishing ahead · lower is better",
                 details,
                 !averages));
