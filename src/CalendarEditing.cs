@@ -88,9 +88,9 @@ internal static class CalendarEditing
         if (existing is null) return [10080, 1440];
         // The training defaults are used only when requested and actually present; otherwise the
         // event's own list is used.
-        var source = defaults && existing!["defaultReminders"] is JsonArray defaultsList
+        var source = defaults && existing["defaultReminders"] is JsonArray defaultsList
             ? defaultsList
-            : existing!["reminders"];
+            : existing["reminders"];
         if (source is JsonArray reminders)
         {
             // A value that is not an integer throws here; duplicates are dropped and the largest

@@ -76,7 +76,7 @@ namespace veldevel
                     var target = recordings[entry.Key] as JsonArray;
                     if (target is null) recordings[entry.Key] = target = new JsonArray();
                     // Rows are cloned because a JsonNode can have only one parent.
-                    foreach (var row in rows) { if (row is not JsonObject) throw Invalid(); target.Add(row!.DeepClone()); }
+                    foreach (var row in rows) { if (row is not JsonObject) throw Invalid(); target.Add(row.DeepClone()); }
                 }
                 // Fields other than recordings and history are taken from the first page only.
                 result ??= (JsonObject)fragment.DeepClone();
