@@ -148,8 +148,8 @@ internal static class PerformanceComparisonData
 
     internal static PerformanceComparisonSnapshot Parse(JsonNode root, int season, string? discipline, string? mode = null)
     {
-        // A missing version defaults to 1 and must equal 1. A missing season fails unless the
-        // requested season is 1900, because the minimum argument doubles as the default here.
+        // The version must be 1 and the season the one requested. Integer's third argument is a
+        // lower bound, not a default, so a missing version or season fails as well.
         if (root is not JsonObject || Integer(root, "version", 1) != 1
             || Integer(root, "season", 1900) != season
             || root["training"] is not JsonObject training
